@@ -1,0 +1,11 @@
+using System.Xml.Serialization;
+
+namespace LormeDor.Front.Branorex.BranorexApi.Models
+{
+	[XmlRoot(ElementName = "TRRESPONSE")]
+	public class TrResponse
+	{
+		[XmlElement(ElementName = "TRANSACTION")]
+		public Transaction Transaction { get; set; }
+	}
+}

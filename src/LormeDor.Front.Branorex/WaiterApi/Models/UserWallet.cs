@@ -1,0 +1,17 @@
+using System;
+using Newtonsoft.Json;
+
+namespace LormeDor.Front.Branorex.WaiterApi.Models
+{
+    public class UserWallet
+    {
+        [JsonProperty("Id")]
+        public Guid Id { get; set; }
+
+        [JsonProperty("Name")]
+        public string Name { get; set; }
+
+        [JsonProperty("Balance")]
+        public decimal Balance { get; set; }
+    }
+}
