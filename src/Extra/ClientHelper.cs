@@ -6,7 +6,6 @@ using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Search;
 using Resto.Front.Api.Data.Security;
-using Resto.Front.Api.Data.Transport;
 using Resto.Front.Api.Extensions;
 using System;
 using System.Collections.Generic;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -17,13 +16,11 @@ using Resto.Front.Api;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
-using Resto.Front.Api.Data.Quests;
 using Resto.Front.Api.Data.Security;
 using Resto.Front.Api.Data.View;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.Extensions;
 using Resto.Front.Api.UI;
-using Resto.Front.Api.Utils;
 using LormeDor.Front.Branorex.BranorexApi;
 using LormeDor.Front.Branorex.BranorexApi.Models;
 
@@ -74,7 +71,7 @@ namespace LormeDor.Front.Branorex.Extra
         /// <summary>
         /// Получение информации о карте BRANOREX из заказа
         /// </summary>
-        public static CardInfo GetCardInfoFromOrder(IOrder order)
+        public static CardInfo GetCardInfoFromOrder(this IOrder order)
         {
             var data = PluginContext.Operations.TryGetOrderExternalDataByKey(order, Branorex);
             return string.IsNullOrEmpty(data) ? null : JsonConvert.DeserializeObject<CardInfo>(data);
@@ -145,8 +142,7 @@ namespace LormeDor.Front.Branorex.Extra
                 return false;
             }
 
-            PluginContext.Log.Error("Не удалось распознать, это банковская карта со скидкой или QR.");
-            return false;
+            return ProcessQrCodeInput(vm, order, os, card, payscreen);
         }
 
         public static bool ProcessCardSlidedInput(IViewManager vm, IOrder order, IOperationService os, CardInputDialogResult cardinp, bool payscreen)
@@ -176,8 +172,7 @@ namespace LormeDor.Front.Branorex.Extra
                 return false;
             }
 
-            PluginContext.Log.Error("Не удалось распознать, это банковская карта со скидкой или QR.");
-            return false;
+            return ProcessQrCodeInput(vm, order, os, cardinp, payscreen);
         }
 
         /// <summary>
@@ -206,7 +201,7 @@ namespace LormeDor.Front.Branorex.Extra
             return false;
         }
 
-        public static decimal AvailableBonusesToWriteOff(IOrder order, CardInfo info)
+        public static decimal AvailableBonusesToWriteOff(this IOrder order, CardInfo info)
         {
             decimal availableSum = 0;
 

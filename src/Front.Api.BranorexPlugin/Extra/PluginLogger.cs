@@ -22,6 +22,11 @@ namespace LormeDor.Front.Branorex.Extra
             PluginContext.Log.InfoFormat(mess, arg);
         }
 
+        public static void LogInfo(string mess)
+        {
+            PluginContext.Log.Info(mess);
+        }
+
         public static void LogWarn(string mess, object arg)
         {
             var mess2 = string.Format(mess, arg);
@@ -32,6 +37,11 @@ namespace LormeDor.Front.Branorex.Extra
         {
             var mess2 = string.Format(mess, arg);
             PluginContext.Log.Error(mess2);
+        }
+
+        public static void LogError(string mess)
+        {
+            PluginContext.Log.Error(mess);
         }
 
         #endregion Log
@@ -57,6 +67,12 @@ namespace LormeDor.Front.Branorex.Extra
             var mess2 = string.Format(mess, arg);
             PluginContext.Log.Error(mess2);
             PluginContext.Operations.AddErrorMessage(mess2, Name, TimeSpan.FromSeconds(10));
+        }
+
+        public static void LogMessInfo(string mess)
+        {
+            PluginContext.Log.Info(mess);
+            PluginContext.Operations.AddNotificationMessage(mess, Name);
         }
 
         public static void LogMessWarn(string mess)

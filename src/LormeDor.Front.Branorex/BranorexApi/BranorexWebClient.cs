@@ -418,7 +418,7 @@ namespace LormeDor.Front.Branorex.BranorexApi
                     checkDiscounts.Discount.Add(new Discount
                     {
                         Code = IikoDiscountProvider.Discounts.TryGetValue((double)BRANOREX_CardInfo.Discount, out var discountType) &&
-                        discountType == item.DiscountType.Id ? BRANOREX_CardInfo.Discount : (decimal)0,
+                        discountType == item.DiscountType.Id ? BRANOREX_CardInfo.Discount : 0,
                         Id = item.DiscountType.Id,
                         Name = item.DiscountType.Name
                     });
