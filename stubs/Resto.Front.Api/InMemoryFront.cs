@@ -20,6 +20,7 @@ using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Search;
 using Resto.Front.Api.Data.Security;
+using Resto.Front.Api.Data.View;
 using Resto.Front.Api.Editors.Stubs;
 using Resto.Front.Api.Exceptions;
 using Resto.Front.Api.OperationContexts;
@@ -80,6 +81,13 @@ namespace Resto.Front.Api.InMemory
         }
 
         #region The cashier's actions
+
+        /// <summary>A card or QR line as the card reader gives it: Track2 is the text between ';' and '?'.</summary>
+        public static CardInputDialogResult CardInput(string line)
+        {
+            int start = line.IndexOf(';'), end = line.IndexOf('?', start + 1);
+            return new CardInputDialogResult { FullCardTrack = line, Track2 = start >= 0 && end > start ? line.Substring(start + 1, end - start - 1) : line };
+        }
 
         public IOrder NewOrder()
         {
