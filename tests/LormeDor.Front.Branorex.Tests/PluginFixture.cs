@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using BranorexServer;
+using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.View;
 using Resto.Front.Api.InMemory;
 using Resto.Front.Api.UI;
@@ -59,6 +60,27 @@ namespace LormeDor.Front.Branorex.Tests
         public InMemoryFront Front { get; }
         public BranorexPlugin Plugin { get; }
         public int WaiterPort { get; }
+
+        public IOrder NewOrder(params string[] productNumbers)
+        {
+            var order = Front.NewOrder();
+            foreach (var number in productNumbers)
+                Front.AddProduct(order.Id, number);
+            return order;
+        }
+
+        /// <summary>A new order with the products, its guest attached by the "BRANOREX" button.</summary>
+        public IOrder Attach(string qr, params string[] productNumbers)
+        {
+            var order = NewOrder(productNumbers);
+            Assert.True(Front.PressButton("BRANOREX", order.Id, new ScriptedViewManager(qr)));
+            return Front.GetOrderById(order.Id);
+        }
+
+        public Guest Guest(int account) => Server.Data.Guests.Single(g => g.Account == account);
+
+        /// <summary>What was shown to the cashier since the mark (a count of Front.Shown taken before).</summary>
+        public string ShownSince(int mark) => string.Join("\n", Front.Shown.Skip(mark));
 
         private static int FreePort()
         {
