@@ -133,7 +133,8 @@ namespace BranorexServer
 
             protected override void OnMessage(MessageEventArgs e)
             {
-                var message = JObject.Parse(e.Data);
+                var data = e.IsBinary ? Encoding.UTF8.GetString(e.RawData) : e.Data;
+                var message = JObject.Parse(data);
                 if ((string)message["method"] == "Authentication")
                 {
                     lock (Server._sync) Server.Authentications.Add(message["params"]);
@@ -142,8 +143,8 @@ namespace BranorexServer
                 }
                 else if (message["method"] == null)
                 {
-                    lock (Server._sync) Server.Replies.Add(e.Data);
-                    Server.Log("Reply: " + e.Data);
+                    lock (Server._sync) Server.Replies.Add(data);
+                    Server.Log("Reply: " + data);
                 }
             }
         }
