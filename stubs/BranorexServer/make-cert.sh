@@ -1,11 +1,12 @@
 #!/usr/bin/env bash
 # Makes a CA and a localhost certificate for the BRANOREX stand-in's wss endpoint into certs/
 # (git-ignored) and trusts the CA for Mono, so the plug-in's certificate check passes.
+# The CA gets a name of its own each time: Mono picks an issuer by name.
 set -euo pipefail
 dir="$(cd "$(dirname "$0")" && pwd)/certs"
 mkdir -p "$dir" && cd "$dir"
 if [ ! -f localhost.pfx ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=BRANOREX stand-in CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=BRANOREX stand-in CA $(date +%s)-$RANDOM" \
     -keyout ca.key -out ca.crt 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=localhost" -keyout localhost.key -out localhost.csr 2>/dev/null
   printf 'subjectAltName=DNS:localhost,IP:127.0.0.1\nextendedKeyUsage=serverAuth\n' > localhost.ext
