@@ -181,6 +181,8 @@ namespace Resto.Front.Api.InMemory
         public bool CloseOrder(Guid orderId, IViewManager vm) => Act(() =>
         {
             var order = Find(orderId);
+            if (order.Status == OrderStatus.Closed)
+                throw new PaymentActionFailedException($"Заказ #{order.Number} уже закрыт");
             if (order.Payments.Sum(p => p.Sum) < order.ResultSum)
                 throw new PaymentActionFailedException($"Заказ #{order.Number} оплачен не полностью");
             foreach (var item in order.PaymentItems.ToList())

@@ -136,12 +136,10 @@ namespace LormeDor.Front.Branorex.Tests
             Assert.Equal(before + 21, guest.Balance); // 3 % of 700
             Assert.NotNull(BranorexHelper.GetSendedTransactionFromOrder(order.Id));
 
-            var other = _f.NewOrder("3"); // another cheque between, so the refund is not taken for a repeat
-            _f.Front.AddPayment(other.Id, "Наличные", null, vm);
-            _f.Front.CloseOrder(other.Id, vm);
+            _f.Front.CloseOrder(_f.NewOrder().Id, vm); // another cheque between, so the refund is not taken for a repeat
             Assert.True(_f.Front.Refund(order.Id, vm));
             Assert.Equal(before, guest.Balance);
-            _f.Front.CloseOrder(other.Id, vm);
+            _f.Front.CloseOrder(_f.NewOrder().Id, vm);
             _f.Front.Refund(order.Id, vm);
             Assert.Equal(before, guest.Balance);
 
