@@ -118,7 +118,7 @@ namespace FrontHost
         private static void Show(InMemoryFront front, IOrder order)
         {
             order = front.GetOrderById(order.Id);
-            Console.WriteLine($"Заказ #{order.Number}, {order.Status}, сумма {order.ResultSum}");
+            Console.WriteLine($"Заказ #{order.Number} (id {order.Id}), {order.Status}, сумма {order.ResultSum}");
             foreach (var item in order.Items.OfType<IOrderProductItem>())
                 Console.WriteLine($"  {item.Product.Name} x{item.Amount} = {item.ResultSum}" + string.Concat(item.AssignedModifiers.Select(m => $" + {m.Product.Name}")));
             foreach (var id in order.CustomerIds)
