@@ -32,6 +32,12 @@ namespace LormeDor.Front.Branorex.Tests
 
             Assert.True(_f.Front.PressButton("BRANOREX", order.Id, new ScriptedViewManager("4276123412341234")));
             Assert.Equal(7, Card(order).VizaCode);
+            Assert.DoesNotContain("4276123412341234", File.ReadAllText(_f.Front.LogPath));
+
+            var manual = _f.NewOrder("1");
+            _f.Front.AddClientToOrder(manual, client, null);
+            Assert.True(_f.Front.PressButton("BRANOREX", manual.Id, new ScriptedViewManager("4276123412341234")));
+            Assert.Null(_f.Front.TryGetOrderExternalDataByKey(manual, "BRANOREX"));
         }
 
         [Fact]

@@ -123,7 +123,7 @@ namespace LormeDor.Front.Branorex.Extra
             }
 
             var card = cardinp as CardInputDialogResult;
-            PluginContext.Log.Info($"Введен номер карты:\nFullTrack: {card.FullCardTrack}\nTrack1: {card.Track1}\nTrack2: {card.Track2}\nTrack3: {card.Track3}");
+            PluginContext.Log.Info($"Введен номер карты:\nFullTrack: {PluginLogger.MaskCard(card.FullCardTrack)}\nTrack1: {PluginLogger.MaskCard(card.Track1)}\nTrack2: {PluginLogger.MaskCard(card.Track2)}\nTrack3: {PluginLogger.MaskCard(card.Track3)}");
 
             //// Обработка прокатанной банковской карты.
             if (!IsQrCodePattern(card.Track2))
@@ -153,7 +153,7 @@ namespace LormeDor.Front.Branorex.Extra
                 return false;
             }
 
-            PluginContext.Log.Info($"Введен номер карты:\nFullTrack: {cardinp.FullCardTrack}\nTrack1: {cardinp.Track1}\nTrack2: {cardinp.Track2}\nTrack3: {cardinp.Track3}");
+            PluginContext.Log.Info($"Введен номер карты:\nFullTrack: {PluginLogger.MaskCard(cardinp.FullCardTrack)}\nTrack1: {PluginLogger.MaskCard(cardinp.Track1)}\nTrack2: {PluginLogger.MaskCard(cardinp.Track2)}\nTrack3: {PluginLogger.MaskCard(cardinp.Track3)}");
 
             //// Обработка прокатанной банковской карты.
             if (!IsQrCodePattern(cardinp.Track2))
@@ -351,9 +351,8 @@ namespace LormeDor.Front.Branorex.Extra
                 {
                     var vizainfo = _webClient.Vizainfo(cardinp.Track2).Result;
 
-                    if (vizainfo != null)
+                    if (vizainfo != null && GetCardInfoFromOrder(order) is CardInfo info)
                     {
-                        var info = GetCardInfoFromOrder(order);
                         info.VizaCode = vizainfo;
 
                         order = os.GetOrderById(order.Id);

@@ -116,6 +116,12 @@ namespace LormeDor.Front.Branorex.Extra
             return innerMessage;
         }
 
+        /// <summary>
+        /// Номер карты для лога: видны только первые 6 и последние 4 символа.
+        /// </summary>
+        public static string MaskCard(string card) =>
+            card == null || card.Length <= 10 ? card : card.Substring(0, 6) + new string('*', card.Length - 10) + card.Substring(card.Length - 4);
+
         #endregion LogMess
     }
 }

@@ -607,7 +607,7 @@ namespace LormeDor.Front.Branorex.BranorexApi
 
         public async Task<int?> Vizainfo(string card)
         {
-            PluginContext.Log.Info("Выполняем провеку на карту виза  Vizainfo " + card);
+            PluginContext.Log.Info("Выполняем провеку на карту виза  Vizainfo " + PluginLogger.MaskCard(card));
 
             try
             {
@@ -633,15 +633,15 @@ namespace LormeDor.Front.Branorex.BranorexApi
                 {
                     if (!result.Data.Code.HasValue)
                     {
-                        PluginContext.Log.Info("Информация Vizainfo " + card + " найдена Code = null");
+                        PluginContext.Log.Info("Информация Vizainfo " + PluginLogger.MaskCard(card) + " найдена Code = null");
                         return null;
                     }
-                    PluginContext.Log.Info($"Информация Vizainfo {card} найдена Code = {result.Data.Code}");
+                    PluginContext.Log.Info($"Информация Vizainfo {PluginLogger.MaskCard(card)} найдена Code = {result.Data.Code}");
                     return result.Data.Code;
                 }
                 else
                 {
-                    throw new Exception("Ошибка поиска Vizainfo " + card);
+                    throw new Exception("Ошибка поиска Vizainfo " + PluginLogger.MaskCard(card));
                 }
 
 

@@ -128,7 +128,7 @@ namespace LormeDor.Front.Branorex
                 try
                 {
                     context.SetRollbackData(JsonConvert.SerializeObject(cardRes));
-                    PluginContext.Log.Info("Added QR code data to payment contex:\n" + JsonConvert.SerializeObject(cardRes));
+                    PluginContext.Log.Info("Added QR code data to payment contex:\n" + PluginLogger.MaskCard(cardRes?.FullCardTrack));
                 }
                 catch (Exception ex)
                 {
@@ -189,7 +189,7 @@ namespace LormeDor.Front.Branorex
                 if (context.GetRollbackData() != null)
                 {
                     card = JsonConvert.DeserializeObject<CardInputDialogResult>(context.GetRollbackData());
-                    PluginContext.Log.Info("Get back QR code data from payment contex:\n" + JsonConvert.SerializeObject(context.GetRollbackData()));
+                    PluginContext.Log.Info("Get back QR code data from payment contex:\n" + PluginLogger.MaskCard(card.FullCardTrack));
                     BranorexHelper.ProcessCardSlidedInput(viewManager, order, os, card, true);
                 }
 
