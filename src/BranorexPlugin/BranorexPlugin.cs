@@ -59,9 +59,18 @@ namespace LormeDor.Front.Branorex
                         BranorexPaymentHandler.ProcessWrpPointsPayment(x);
                     }
                 }),
-                PluginContext.Notifications.NavigatingFromPaymentScreen.Subscribe(BranorexHelper.CancelPreChequeStatus),
-                WebApp.Start<IikoWaiterApi>($"http://+:{Settings.Default.IikoWaiterWebServerPort}/")
+                PluginContext.Notifications.NavigatingFromPaymentScreen.Subscribe(BranorexHelper.CancelPreChequeStatus)
             };
+
+            try
+            {
+                subscriptions.Add(WebApp.Start<IikoWaiterApi>($"http://+:{Settings.Default.IikoWaiterWebServerPort}/"));
+            }
+            catch
+            {
+                subscriptions.Dispose();
+                throw;
+            }
 
             new RpcMethods();
             WebSocketClient.GetInstance();

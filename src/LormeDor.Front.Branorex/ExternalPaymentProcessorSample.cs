@@ -37,9 +37,9 @@ namespace LormeDor.Front.Branorex
         public ExternalPaymentProcessorSample()
         {
             var chequeTaskProcessor = new ChequeTaskProcessor();
-            PluginContext.Operations.RegisterChequeTaskProcessor(chequeTaskProcessor);
             subscriptions = new CompositeDisposable()
             {
+                PluginContext.Operations.RegisterChequeTaskProcessor(chequeTaskProcessor),
                 PluginContext.Notifications.CashChequePrinting.Subscribe(x => CashChequePrinting(x))
             };
 

@@ -19,6 +19,7 @@ namespace LormeDor.Front.Branorex.Tests
         public void J1_PluginStartRegistersPaymentSystemButtonConfigAndWaiterApi()
         {
             Assert.Contains(_f.Front.PaymentSystems, p => p.PaymentSystemKey == "101 Gourmet" && p.PaymentSystemName == "101 Gourmet");
+            new BRANOREXPaymentProcessor().Dispose();
             Assert.IsType<ChequeTaskProcessor>(Assert.Single(_f.Front.ChequeTaskProcessors));
             Assert.Contains("BRANOREX", _f.Front.Buttons);
 
@@ -36,6 +37,15 @@ namespace LormeDor.Front.Branorex.Tests
                 Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
                 Assert.Equal("*", response.Headers.GetValues("Access-Control-Allow-Origin").Single());
             }
+        }
+
+        [Fact]
+        public void PluginLogger_ShowsMessagesWithBraces()
+        {
+            PluginLogger.LogMessError("Ответ BRANOREX: {\"result\":1}");
+            PluginLogger.LogMessWarn("Ответ BRANOREX: {\"result\":2}");
+            Assert.Contains("Ошибка [BRANOREX Plugin] Ответ BRANOREX: {\"result\":1}", _f.Front.Shown);
+            Assert.Contains("Внимание [BRANOREX Plugin] Ответ BRANOREX: {\"result\":2}", _f.Front.Shown);
         }
 
         [Fact]

@@ -36,10 +36,10 @@ namespace LormeDor.Front.Branorex
         public BRANOREXPaymentProcessor()
         {
             var paymentProcessor = new ChequeTaskProcessor();
-            PluginContext.Operations.RegisterChequeTaskProcessor(paymentProcessor);
 
             subscriptions = new CompositeDisposable()
             {
+                PluginContext.Operations.RegisterChequeTaskProcessor(paymentProcessor),
                 PluginContext
                     .Notifications
                     .CashChequePrinting
