@@ -34,7 +34,7 @@ namespace LormeDor.Front.Branorex.Extra
             else if (clients != null && clients.Count > 1)
             {
                 PluginContext.Log.Warn($"Количество гостей с картой {card.Account} больше 1.\n" + JsonConvert.SerializeObject(clients));
-                client = clients.FirstOrDefault(c => (c.Phones != null) && c.Phones.Any(p => p.Value == _branorexMark) && c.CardNumber == card.Account.ToString());
+                client = clients.FirstOrDefault(c => (c.Phones != null) && c.Phones.Any(p => p.Value == _branorexMark) && c.CardNumber == card.Account.ToString()) ?? clients.First();
             }
             else
             {

@@ -112,12 +112,13 @@ namespace LormeDor.Front.Branorex.NotificationLogic {
                                        "\n ************************************** \n " + e.Data +
                                        "\n ************************************** \n ");
                 var res = JObject.Parse(e.Data);
-                var result = res["result"].Value<object>();
+                var result = res["result"]?.Value<object>();
                 var callbackGuid = res["id"].Value<string>();
 
+                lock (CallBackDataList)
                 if (!CallBackDataList.ContainsKey(Guid.Parse(callbackGuid)))
                 {
-                    CallBackDataList.Add(Guid.Parse(callbackGuid), result.ToString()); //сохраняем результат по ключу guid
+                    CallBackDataList.Add(Guid.Parse(callbackGuid), result?.ToString()); //сохраняем результат по ключу guid
                 }
             }
         }
@@ -209,6 +210,7 @@ namespace LormeDor.Front.Branorex.NotificationLogic {
             do
             {
                 await Task.Delay(TimeSpan.FromSeconds(1));
+                lock (CallBackDataList)
                 if (CallBackDataList.TryGetValue(guid, out callBackData))
                 {
                     PluginContext.Log.Info($"Callback {guid} received");

@@ -22,6 +22,7 @@ namespace LormeDor.Front.Branorex.WaiterApi
     public class WaiterApiLogic
     {
         private static readonly BranorexWebClient WebClient = BranorexWebClient.Instance;
+        [ThreadStatic]
         private static int _retryAttempts;
 
         public static Response GetPaymentLimits(string orderId)
@@ -279,7 +280,7 @@ namespace LormeDor.Front.Branorex.WaiterApi
         }
 
         /// <summary>
-        /// Метод выполняет удаление из заказа всех скидок в цикле пока в возвращаемом списке скидок не будет одна скидка с кодом 'Округление в пользу гостя'
+        /// Метод выполняет удаление из заказа всех скидок в цикле пока в возвращаемом списке скидок не будет одна скидка с кодом 'Округление в пользу гостя' или пока удалять больше нечего
         /// </summary>
         private static void DeleteFromOrderRemainedDiscounts(Guid orderId)
         {
@@ -288,6 +289,7 @@ namespace LormeDor.Front.Branorex.WaiterApi
 
             while (appliedDiscounts.Count > 0) 
             {
+                var anyDeleted = false;
                 foreach (var appliedDiscount in appliedDiscounts)
                 {
                     if (!string.Equals(appliedDiscount.Discount.DiscountType.Name, "iikoCard", StringComparison.OrdinalIgnoreCase) &&
@@ -298,12 +300,18 @@ namespace LormeDor.Front.Branorex.WaiterApi
                         order = PluginContext.Operations.GetOrderById(orderId);
 
                         PluginContext.Operations.DeleteDiscount(appliedDiscount.Discount, order, PluginContext.Operations.GetCredentials());
+                        anyDeleted = true;
                     }
                 }
 
                 appliedDiscounts = PluginContext.Operations.GetOrderById(orderId).AppliedDiscounts;
 
                 if (appliedDiscounts.Count == 1 && string.Equals(appliedDiscounts.FirstOrDefault().Discount.DiscountType.Name, "Округление в пользу гостя", StringComparison.OrdinalIgnoreCase))
+                {
+                    break;
+                }
+
+                if (!anyDeleted)
                 {
                     break;
                 }

@@ -187,6 +187,7 @@ namespace LormeDor.Front.Branorex.Extra
             {
                 PluginContext.Log.Info($"Количество гостей в заказе {order.Number}[{order.Id}]: {order.CustomerIds.Count}");
                 Thread.Sleep(1000); // на случай если гость добавляется скриптом или задерживается прохождение карты.
+                order = operation.GetOrderById(order.Id);
             }
 
             foreach (var customerId in order.CustomerIds)

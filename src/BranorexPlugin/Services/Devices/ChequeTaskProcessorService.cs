@@ -42,7 +42,7 @@ namespace LormeDor.Front.Branorex
         public void AfterZReport(ICashRegisterInfo device, PostResult result, IUser authUser, IViewManager viewManager)
         {
             ICafeSession cafeSessionInfo = PluginContext.Operations.TryGetCafeSessionByCashRegister(device);
-            if (_lastProcessed.Key == cafeSessionInfo.Id && DateTime.Now < _lastProcessed.Value.AddSeconds(5)) return;
+            if (cafeSessionInfo == null || _lastProcessed.Key == cafeSessionInfo.Id && DateTime.Now < _lastProcessed.Value.AddSeconds(5)) return;
 
             if (Settings.Default.BackupTransactionsResultCl)
                 WriteDataToBackupFile(cafeSessionInfo);

@@ -54,7 +54,7 @@ namespace LormeDor.Front.Branorex.BinCardDiscount
             Task.Run(() =>
             {
                 TryApplyDiscount(order, iikoDiscount);
-            });
+            }).ContinueWith(t => PluginLogger.LogMessError(t.Exception, ""), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private static bool IsNumbersMatch(string cardNumber, string cardBin)
