@@ -35,11 +35,11 @@ namespace LormeDor.Front.Branorex
         
         public BRANOREXPaymentProcessor()
         {
-            var paymentProcessor = new ChequeTaskProcessor();
+            var chequeTaskProcessor = new ChequeTaskProcessor();
 
             subscriptions = new CompositeDisposable()
             {
-                PluginContext.Operations.RegisterChequeTaskProcessor(paymentProcessor),
+                PluginContext.Operations.RegisterChequeTaskProcessor(chequeTaskProcessor),
                 PluginContext
                     .Notifications
                     .CashChequePrinting
@@ -311,13 +311,13 @@ namespace LormeDor.Front.Branorex
 
             try
             {
-                var cardwrf = BranorexHelper.GetCardInfoFromOrder(order);
+                var cardInfo = BranorexHelper.GetCardInfoFromOrder(order);
                 var sendedTransactionResponse = BranorexHelper.GetSendedTransactionFromOrder(order.Id);
                 if (sendedTransactionResponse == null)
                 {
                     Task.Run(
                         async () =>
-                            sendedTransactionResponse = await _webClient.PayOrReturn(order, sum, cardwrf, false, nameof(Pay)))
+                            sendedTransactionResponse = await _webClient.PayOrReturn(order, sum, cardInfo, false, nameof(Pay)))
                         .Wait();
                     order = os.GetOrderById(order.Id);
                     BranorexHelper.AddSendedTransactionToOrder(sendedTransactionResponse, order.Id);
@@ -330,7 +330,7 @@ namespace LormeDor.Front.Branorex
 
                 order = os.GetOrderById(order.Id);
                 context.SetCustomData(sendedTransactionResponse.OutBuf.TrResponse.Transaction.Slip);
-                PluginContext.Log.Info(cardwrf.Holder);
+                PluginContext.Log.Info(cardInfo.Holder);
                 PluginContext.Log.Info(sendedTransactionResponse.OutBuf.TrResponse.Transaction.Slip);
 
                 if (!RefundedOrders.Remove(order.Id) && order.StornedOrderId != null)
@@ -382,11 +382,11 @@ namespace LormeDor.Front.Branorex
 
                 PluginContext.Log.Info($"Возврат оплаты заказа {order.Number} на сумму {sum}");
 
-                var cardwrf = BranorexHelper.GetCardInfoFromOrder(order);
+                var cardInfo = BranorexHelper.GetCardInfoFromOrder(order);
 
-                var sendedTransactionResponse = _webClient.PayOrReturn(order, sum, cardwrf, true, nameof(ReturnPayment)).Result;
+                var sendedTransactionResponse = _webClient.PayOrReturn(order, sum, cardInfo, true, nameof(ReturnPayment)).Result;
                 context.SetRollbackData(sendedTransactionResponse.OutBuf.TrResponse.Transaction.Slip);
-                PluginContext.Log.Info(cardwrf.Holder);
+                PluginContext.Log.Info(cardInfo.Holder);
                 PluginContext.Log.Info(sendedTransactionResponse.OutBuf.TrResponse.Transaction.Slip);
                 RefundedOrders.Add(order.Id);
             }
@@ -456,7 +456,7 @@ namespace LormeDor.Front.Branorex
         {
             if (BranorexPaymentHandler.HasExistingBranorexPayment(order))
             {
-                BranorexPaymentHandler.DeletedBranorexPayment(order, operationService);
+                BranorexPaymentHandler.DeleteBranorexPayment(order, operationService);
             }
         }
     }

@@ -34,7 +34,7 @@ namespace LormeDor.Front.Branorex
             if (string.IsNullOrWhiteSpace(cardNumber))
             {
                 PluginContext.Log.Warn("No card number found. Aborting.");
-                DeletedBranorexPayment(order, os);
+                DeleteBranorexPayment(order, os);
                 return;
             }
 
@@ -47,7 +47,7 @@ namespace LormeDor.Front.Branorex
             var cardInfoResponse = FetchCardInfo(cardNumber);
             if (cardInfoResponse == null) return;
 
-            if (!ConfirmWriteOff(vm)) { DeletedBranorexPayment(order, os); return; }
+            if (!ConfirmWriteOff(vm)) { DeleteBranorexPayment(order, os); return; }
 
             if (Settings.Default.UseBonusLimit)
             {
@@ -56,13 +56,13 @@ namespace LormeDor.Front.Branorex
                 PluginContext.Log.Warn($"Бонусный лимит {cardInfoResponse.Data.BonusLimit}% для данного гостя.");
             }
 
-            int maxWriteOffPercent = Settings.Default.UseBonusLimit ? (int)(order.ResultSum * (decimal)cardInfoResponse.Data.BonusLimit / 100) : (int)order.ResultSum;
+            int maxWriteOffSum = Settings.Default.UseBonusLimit ? (int)(order.ResultSum * (decimal)cardInfoResponse.Data.BonusLimit / 100) : (int)order.ResultSum;
 
-            decimal sum = RequestWriteOffAmount(vm, cardInfoResponse.Data.Summa, maxWriteOffPercent);
+            decimal sum = RequestWriteOffAmount(vm, cardInfoResponse.Data.Summa, maxWriteOffSum);
 
             if (sum <= 0)
             {
-                DeletedBranorexPayment(order, os);
+                DeleteBranorexPayment(order, os);
                 PluginContext.Log.Info("Write-off amount is zero or invalid. Aborting.");
                 return;
             }
@@ -77,7 +77,7 @@ namespace LormeDor.Front.Branorex
                 i.Type.Id == ConfigFile.Instance.ExternalPaymentId);
         }
 
-        public static bool DeletedBranorexPayment(IOrder order, IOperationService os)
+        public static bool DeleteBranorexPayment(IOrder order, IOperationService os)
         {
             try
             {
@@ -136,13 +136,13 @@ namespace LormeDor.Front.Branorex
             return true;
         }
 
-        private static decimal RequestWriteOffAmount(IViewManager vm, decimal available, decimal orderResultSum)
+        private static decimal RequestWriteOffAmount(IViewManager vm, decimal available, decimal maxWriteOffSum)
         {
             ExtendedInputDialogSettings settings = new ExtendedInputDialogSettings
             {
                 NumericInputMode = NumericInputMode.Decimal, TabTitleNumericString = "Баллы",
-                MaxDecimalValue = Math.Min(available, orderResultSum), MinDecimalValue = 0,
-                DefaultDecimalValue = Math.Min(available, orderResultSum),
+                MaxDecimalValue = Math.Min(available, maxWriteOffSum), MinDecimalValue = 0,
+                DefaultDecimalValue = Math.Min(available, maxWriteOffSum),
             };
             var result = vm.ShowExtendedInputDialog("BRANOREX", "Укажите количество баллов к списанию", settings) as
                 Resto.Front.Api.Data.View.DecimalInputDialogResult;

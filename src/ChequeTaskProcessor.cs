@@ -90,24 +90,24 @@ namespace LormeDor.Front.Branorex
                             TransactionsResultCl transaction = BranorexHelper.GetSendedTransactionFromOrder(order.Id);
                             if ((!chequeTask.IsRefund && transaction is null) || (chequeTask.IsRefund && !_refundedTransactionsList.Contains(order.Id)))
                             {
-                                CardInfo cardwrf = BranorexHelper.GetCardInfoFromOrder(order);
-                                if (cardwrf is null)
+                                CardInfo cardInfo = BranorexHelper.GetCardInfoFromOrder(order);
+                                if (cardInfo is null)
                                 {
                                     PluginLogger.LogMessError("cardwrf вернуло null выходим из BeforeDoCheckAction, ");
                                     throw new PaymentActionFailedException($"Клиент не является гостем BRANOREX!", false);
                                 }
 
                                 //Способ при котором оплата не приостанавливается. Чек не будет печататься пока не завершиться функция PayOrReturn
-                                Task.Run(() => transaction = this._webClient.PayOrReturn(order, 0, cardwrf, chequeTask.IsRefund, "BeforeDoCheckAction").Result).Wait();
+                                Task.Run(() => transaction = this._webClient.PayOrReturn(order, 0, cardInfo, chequeTask.IsRefund, "BeforeDoCheckAction").Result).Wait();
                                 string slip = transaction.OutBuf.TrResponse.Transaction.Slip;
                                 if (!chequeTask.IsRefund)
                                 {
                                     BranorexHelper.AddSendedTransactionToOrder(transaction, order.Id);
-                                    PluginContext.Log.Info("Для гостя " + cardwrf.Holder + " успешно прошло накопление бонусов\n" + slip);
+                                    PluginContext.Log.Info("Для гостя " + cardInfo.Holder + " успешно прошло накопление бонусов\n" + slip);
                                 }
                                 else
                                 {
-                                    PluginContext.Log.Info("Для гостя " + cardwrf.Holder + " успешно прошел возврат бонусов\n" + slip);
+                                    PluginContext.Log.Info("Для гостя " + cardInfo.Holder + " успешно прошел возврат бонусов\n" + slip);
                                     _refundedTransactionsList.Add(order.Id);
                                 }
                             }
@@ -161,13 +161,13 @@ namespace LormeDor.Front.Branorex
 
         private void CheckBackupDirectory()
         {
-            string BackupDir = PluginContext.Integration.GetDataStorageDirectoryPath() + @"\BackupsTransactions";
-            string dirName = BackupDir.Split(new char[] { '\\' }).Last().Replace(@"\", string.Empty);
+            string backupDir = PluginContext.Integration.GetDataStorageDirectoryPath() + @"\BackupsTransactions";
+            string dirName = backupDir.Split(new char[] { '\\' }).Last().Replace(@"\", string.Empty);
             try
             {
-                if (!Directory.Exists(BackupDir))
+                if (!Directory.Exists(backupDir))
                 {
-                    Directory.CreateDirectory(BackupDir);
+                    Directory.CreateDirectory(backupDir);
                     PluginContext.Log.Info("The Directory \"" + dirName + "\" successfully created.");
                 }
                 else

@@ -92,10 +92,10 @@ namespace LormeDor.Front.Branorex
 
             if (inputDialogResult != null)
             {
-                var сardInputDialogResult = inputDialogResult as CardInputDialogResult;
+                var cardInputDialogResult = inputDialogResult as CardInputDialogResult;
                 try
                 {
-                    context.SetRollbackData(JsonConvert.SerializeObject(сardInputDialogResult));
+                    context.SetRollbackData(JsonConvert.SerializeObject(cardInputDialogResult));
                 }
                 catch (Exception e)
                 {
@@ -129,13 +129,13 @@ namespace LormeDor.Front.Branorex
             [NotNull] IOperationService os,
             [NotNull] IReceiptPrinter printer, [NotNull] IViewManager viewManager, [NotNull] IPaymentDataContext context)
         {
-            CardInputDialogResult reultDialog = null;
+            CardInputDialogResult resultDialog = null;
             if (context.GetRollbackData() != null)
             {
-                reultDialog = JsonConvert.DeserializeObject<CardInputDialogResult>(context.GetRollbackData());
+                resultDialog = JsonConvert.DeserializeObject<CardInputDialogResult>(context.GetRollbackData());
             }
 
-            BranorexHelper.ProcessCardSlidedInput(viewManager, order, os, reultDialog, true);
+            BranorexHelper.ProcessCardSlidedInput(viewManager, order, os, resultDialog, true);
 
             var paymentOrder = os.GetOrderById(order.Id);
             if (paymentOrder.IsBranorexInOrder())

@@ -41,9 +41,9 @@ namespace LormeDor.Front.Branorex.BinCardDiscount
                 return;
             }
 
-            var isDiscountApplied = orderRefreshed.Discounts.FirstOrDefault(x => x.DiscountType.Id == iikoDiscount.Id);
+            var appliedDiscount = orderRefreshed.Discounts.FirstOrDefault(x => x.DiscountType.Id == iikoDiscount.Id);
 
-            if (isDiscountApplied != null && isDiscountApplied.DiscountType.Id == iikoDiscount.Id)
+            if (appliedDiscount != null && appliedDiscount.DiscountType.Id == iikoDiscount.Id)
             {
                 PluginContext.Log.Info($"Данная скидка уже применена: {iikoDiscount.Name} - {iikoDiscount.Id}.");
                 return;

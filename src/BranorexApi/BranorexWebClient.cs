@@ -145,7 +145,7 @@ namespace LormeDor.Front.Branorex.BranorexApi
                     if (root.Data != null)
                     {
 
-                        return await GetAddishinlData(root.Data);
+                        return await GetAdditionalData(root.Data);
                     }
                     else
                     {
@@ -159,20 +159,20 @@ namespace LormeDor.Front.Branorex.BranorexApi
                 throw ex;
             }
         }
-        private async Task<InfoByTel> GetAddishinlData(InfoByTel InfoByTel)
+        private async Task<InfoByTel> GetAdditionalData(InfoByTel infoByTel)
         {
-            InfoByTel.TagsDescriptions = new List<string>();
-            InfoByTel.FavouriteDishes = new List<string>();
-            InfoByTel.FavouriteBeverages = new List<string>();
+            infoByTel.TagsDescriptions = new List<string>();
+            infoByTel.FavouriteDishes = new List<string>();
+            infoByTel.FavouriteBeverages = new List<string>();
 
-            if (InfoByTel.Tags.Count != 0)
+            if (infoByTel.Tags.Count != 0)
             {
                 try
                 {
 
                     string tags = "";
 
-                    foreach (var tag in InfoByTel.Tags)
+                    foreach (var tag in infoByTel.Tags)
                     {
                         tags = tags + tag.ToString() + ",";
                     }
@@ -191,14 +191,14 @@ namespace LormeDor.Front.Branorex.BranorexApi
 
                     foreach (var iTag in root.Data)
                     {
-                        InfoByTel.TagsDescriptions.Add(iTag.Description);
+                        infoByTel.TagsDescriptions.Add(iTag.Description);
                     }
 
                 }
 
                 catch (Exception ex)
                 {
-                    PluginLogger.LogMessError(ex, "Ошибка в GetAddishinlData");
+                    PluginLogger.LogMessError(ex, "Ошибка в GetAdditionalData");
                 }
             }
 
@@ -207,7 +207,7 @@ namespace LormeDor.Front.Branorex.BranorexApi
             {
 
 #pragma warning disable CA2000 // Ликвидировать объекты перед потерей области
-                var request = new HttpRequestMessage(new HttpMethod("GET"), new Uri(_httpClient.BaseAddress + $"api/v1/crm/client/top?user_id={InfoByTel.UserId}"));
+                var request = new HttpRequestMessage(new HttpMethod("GET"), new Uri(_httpClient.BaseAddress + $"api/v1/crm/client/top?user_id={infoByTel.UserId}"));
 #pragma warning restore CA2000 // Ликвидировать объекты перед потерей области
 
                 request.Headers.Add("x-api-key", _tokenheader);
@@ -219,21 +219,21 @@ namespace LormeDor.Front.Branorex.BranorexApi
 
                 foreach (var iTag in root.Data.TopDishes)
                 {
-                    InfoByTel.FavouriteDishes.Add(iTag.Name);
+                    infoByTel.FavouriteDishes.Add(iTag.Name);
                 }
 
                 foreach (var iTag in root.Data.TopBeverages)
                 {
-                    InfoByTel.FavouriteBeverages.Add(iTag.Name);
+                    infoByTel.FavouriteBeverages.Add(iTag.Name);
                 }
             }
 
             catch (Exception ex)
             {
-                PluginLogger.LogMessError(ex, "Ошибка в GetAddishinlData");
+                PluginLogger.LogMessError(ex, "Ошибка в GetAdditionalData");
             }
 
-            return InfoByTel;
+            return infoByTel;
         }
         public async Task<InfoByTel> GetTelephoneInfo(string telephone)
         {
@@ -275,7 +275,7 @@ namespace LormeDor.Front.Branorex.BranorexApi
                 }
 
 
-                return await GetAddishinlData(root.Data.First());
+                return await GetAdditionalData(root.Data.First());
             }
             catch (Exception ex)
             {
@@ -287,7 +287,7 @@ namespace LormeDor.Front.Branorex.BranorexApi
             }
         }
 
-        public async Task<CardBonusInfoEx> SendBranorexPaymentTransaction(IOrder order, decimal summ, CardInfo BRANOREX_CardInfo)
+        public async Task<CardBonusInfoEx> SendBranorexPaymentTransaction(IOrder order, decimal summ, CardInfo cardInfo)
         {
             var container = new TransactionCl
             {
@@ -299,8 +299,8 @@ namespace LormeDor.Front.Branorex.BranorexApi
             {
                 new TransactionsEx()
                 {
-                    Card = BRANOREX_CardInfo.CardCode,
-                    Account = BRANOREX_CardInfo.Account,
+                    Card = cardInfo.CardCode,
+                    Account = cardInfo.Account,
                     Kind = TransType.Списание,
                     Summa = (int)-summ,
                     Restaurant = _restaurantId,
@@ -340,11 +340,11 @@ namespace LormeDor.Front.Branorex.BranorexApi
 
             return result;
         }
-        public async Task<TransactionsResultCl> PayOrReturn(IOrder order, decimal summ, CardInfo BRANOREX_CardInfo, bool isRefund, string source)
+        public async Task<TransactionsResultCl> PayOrReturn(IOrder order, decimal summ, CardInfo cardInfo, bool isRefund, string source)
         {
             PluginContext.Log.Info("Выполняем транзакцию PayOrReturn('" + source + "')");
             PluginContext.Log.Info($"Заказ {order.Number} {order.Id} сумма заказа {order.ResultSum}");
-            PluginContext.Log.Info($"Гость BRANOREX {BRANOREX_CardInfo.Account} {BRANOREX_CardInfo.Holder} сумма транзации {summ} возврат {isRefund}");
+            PluginContext.Log.Info($"Гость BRANOREX {cardInfo.Account} {cardInfo.Holder} сумма транзации {summ} возврат {isRefund}");
 
             var summsign = (decimal)(isRefund ? -1 : 1);
 
@@ -357,8 +357,8 @@ namespace LormeDor.Front.Branorex.BranorexApi
                 {
                     new TransactionsEx()
                     {
-                        Card = BRANOREX_CardInfo.CardCode,
-                        Account = BRANOREX_CardInfo.Account,
+                        Card = cardInfo.CardCode,
+                        Account = cardInfo.Account,
                         Kind = TransType.Списание,
                         Summa = (int)(-summ * 100 * summsign),
                         Restaurant = _restaurantId,
@@ -366,8 +366,8 @@ namespace LormeDor.Front.Branorex.BranorexApi
                     },
                     new TransactionsEx()
                     {
-                        Card = BRANOREX_CardInfo.CardCode,
-                        Account = BRANOREX_CardInfo.Account,
+                        Card = cardInfo.CardCode,
+                        Account = cardInfo.Account,
                         Kind = TransType.Начисление,
                         Summa = (int)(order.ResultSum * 100 * summsign),
                         Restaurant = _restaurantId,
@@ -383,13 +383,13 @@ namespace LormeDor.Front.Branorex.BranorexApi
 
                 container.Transactions.TransactionsEx = list;
 
-                var pluginContext = PluginContext.Operations.GetHostTerminal();
+                var hostTerminal = PluginContext.Operations.GetHostTerminal();
 
                 var check = new Check()
                 {
-                    Stationcode = pluginContext.Id,
+                    Stationcode = hostTerminal.Id,
                     Restaurantcode = _restaurantId,
-                    Cashservername = pluginContext.Name,
+                    Cashservername = hostTerminal.Name,
                     Generateddatetime = DateTime.Now
                 };
 
@@ -417,8 +417,8 @@ namespace LormeDor.Front.Branorex.BranorexApi
                     checkDiscounts.Count++;
                     checkDiscounts.Discount.Add(new Discount
                     {
-                        Code = IikoDiscountProvider.Discounts.TryGetValue((double)BRANOREX_CardInfo.Discount, out var discountType) &&
-                        discountType == item.DiscountType.Id ? BRANOREX_CardInfo.Discount : 0,
+                        Code = IikoDiscountProvider.Discounts.TryGetValue((double)cardInfo.Discount, out var discountType) &&
+                        discountType == item.DiscountType.Id ? cardInfo.Discount : 0,
                         Id = item.DiscountType.Id,
                         Name = item.DiscountType.Name
                     });
@@ -430,8 +430,8 @@ namespace LormeDor.Front.Branorex.BranorexApi
 
                 check.CheckData.CheckCategs = new CheckCategs();
                 var listCateg = new List<Categ>();
-                var ordItems = order.Items.OfType<IOrderProductItem>().Where(a => !a.Deleted).ToList();
-                foreach (var orderItem in ordItems)
+                var productItems = order.Items.OfType<IOrderProductItem>().Where(a => !a.Deleted).ToList();
+                foreach (var orderItem in productItems)
                 {
                     if (orderItem.Product.Category != null)
                     {
@@ -447,8 +447,8 @@ namespace LormeDor.Front.Branorex.BranorexApi
                     }
                 }
 
-                var ordItems2 = order.Items.OfType<IOrderModifierItem>().Where(a => !a.Deleted).ToList();
-                foreach (var res in ordItems2)
+                var modifierItems = order.Items.OfType<IOrderModifierItem>().Where(a => !a.Deleted).ToList();
+                foreach (var res in modifierItems)
                 {
                     if (res.Product.Category != null)
                     {
@@ -465,8 +465,7 @@ namespace LormeDor.Front.Branorex.BranorexApi
                 check.CheckData.CheckLines = new CheckLines() { Count = 0 };
 
                 var itemLines = new List<Line>();
-                var ordDishItems = order.Items.OfType<IOrderProductItem>().Where(a => !a.Deleted).ToList();
-                foreach (var orderItem in ordDishItems)
+                foreach (var orderItem in productItems)
                 {
                     var line = new Line()
                     {
@@ -502,8 +501,7 @@ namespace LormeDor.Front.Branorex.BranorexApi
                     }
                 }
 
-                var ordItems3 = order.Items.OfType<IOrderModifierItem>().Where(a => !a.Deleted).ToList();
-                foreach (var orderItem in ordItems3)
+                foreach (var orderItem in modifierItems)
                 {
                     var modline = new Line()
                     {
@@ -569,14 +567,14 @@ namespace LormeDor.Front.Branorex.BranorexApi
 
                     if (result.TransactionsEx.Result != 1)
                     {
-                        BranorexPlugin.SlipText = BRANOREX_CardInfo.Holder + "\n" + result.OutBuf.TrResponse.Transaction.Slip;
+                        BranorexPlugin.SlipText = cardInfo.Holder + "\n" + result.OutBuf.TrResponse.Transaction.Slip;
                         PluginContext.Log.Info("Ответ сервера BRANOREX: " + _httpResponse.ToString());
                         return result;
                     }
 
                     if (result.Message.Contains($"Order with guid {randomOrderGuid} in restaurant"))
                     {
-                        result = await PayOrReturn(order, summ, BRANOREX_CardInfo, isRefund, "Repeat_" + source);
+                        result = await PayOrReturn(order, summ, cardInfo, isRefund, "Repeat_" + source);
                         return result;
                     }
                     else if (result.Message.Contains("Random code not found for payment operation"))
@@ -656,11 +654,11 @@ namespace LormeDor.Front.Branorex.BranorexApi
         public void Dispose() => _httpClient?.Dispose();
 
         public static void DisposeClient() => _client?.Dispose();
-        private static void AddToList(decimal summprod, IProductCategory Category, List<Categ> listCateg)
+        private static void AddToList(decimal summprod, IProductCategory category, List<Categ> listCateg)
         {
-            if (listCateg.Any(c => c.Id == Category.Id))
+            if (listCateg.Any(c => c.Id == category.Id))
             {
-                var ind = listCateg.IndexOf(listCateg.First(c => c.Id == Category.Id));
+                var ind = listCateg.IndexOf(listCateg.First(c => c.Id == category.Id));
                 listCateg[ind].Sum += (int)(summprod * 100);
             }
             else
@@ -668,8 +666,8 @@ namespace LormeDor.Front.Branorex.BranorexApi
                 var chCat = new Categ
                 {
                     Code = 0,
-                    Id = Category.Id,
-                    Name = Category.Name,
+                    Id = category.Id,
+                    Name = category.Name,
                     Sum = (int)(summprod * 100)
                 };
                 listCateg.Add(chCat);

@@ -34,7 +34,7 @@ namespace LormeDor.Front.Branorex.Extra
             PluginContext.Integration.GetDataStorageDirectoryPath(),
             "sendedTransactionsResult.json"));
 
-        public static Dictionary<Guid, TransactionsResultCl> SendedTransactionsResultS = new Dictionary<Guid, TransactionsResultCl>();
+        public static Dictionary<Guid, TransactionsResultCl> SendedTransactionsResultsInMemory = new Dictionary<Guid, TransactionsResultCl>();
 
         public const string Branorex = "BRANOREX";
 
@@ -82,12 +82,12 @@ namespace LormeDor.Front.Branorex.Extra
         /// </summary>
         public static void AddSendedTransactionToOrder(TransactionsResultCl sendedTransactionResponse, Guid orderId)
         {
-            if (SendedTransactionsResultS.ContainsKey(orderId))
+            if (SendedTransactionsResultsInMemory.ContainsKey(orderId))
             {
-                SendedTransactionsResultS.Remove(orderId);
+                SendedTransactionsResultsInMemory.Remove(orderId);
             }
 
-            SendedTransactionsResultS.Add(orderId, sendedTransactionResponse);
+            SendedTransactionsResultsInMemory.Add(orderId, sendedTransactionResponse);
             SendedTransactionsResults.AddOrUpdate(orderId, sendedTransactionResponse);
         }
 
@@ -96,7 +96,7 @@ namespace LormeDor.Front.Branorex.Extra
         /// </summary>
         public static TransactionsResultCl GetSendedTransactionFromOrder(Guid orderId)
         {
-            if (SendedTransactionsResults.TryGetById(orderId, out var sendedTransaction) || SendedTransactionsResultS.TryGetValue(orderId, out sendedTransaction))
+            if (SendedTransactionsResults.TryGetById(orderId, out var sendedTransaction) || SendedTransactionsResultsInMemory.TryGetValue(orderId, out sendedTransaction))
             {
                 return sendedTransaction;
             }

@@ -104,14 +104,14 @@ namespace LormeDor.Front.Branorex.Extra
             notExistingId = "";
             foreach (var value in _binCardDiscountMappings)
             {
-                Resto.Front.Api.Data.Orders.IDiscountType orderType = null;
+                Resto.Front.Api.Data.Orders.IDiscountType discountType = null;
                 try
                 {
-                    orderType = PluginContext.Operations.GetDiscountTypeById(Guid.Parse(value.discountId));
+                    discountType = PluginContext.Operations.GetDiscountTypeById(Guid.Parse(value.discountId));
                 }
                 catch
                 {
-                    if (orderType == null)
+                    if (discountType == null)
                     {
                         notExistingId = value.discountId;
                         return false;

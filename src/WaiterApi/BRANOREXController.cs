@@ -21,7 +21,7 @@ namespace LormeDor.Front.Branorex.WaiterApi
     [Route("[BRANOREX]")]
     public class BRANOREXController : ApiController
     {
-        private int _retryAttemps;
+        private int _retryAttempts;
         private readonly BranorexWebClient _webClient;
 
         public BRANOREXController()
@@ -52,9 +52,9 @@ namespace LormeDor.Front.Branorex.WaiterApi
                             return result;
                         }
 
-                        var tempSum = GetAppliedDiscountsSum(id);
-                        PluginLogger.LogInfo($"Сумма скидок в заказе: '{tempSum}'.");
-                        if (tempSum == 0)
+                        var discountSum = GetAppliedDiscountsSum(id);
+                        PluginLogger.LogInfo($"Сумма скидок в заказе: '{discountSum}'.");
+                        if (discountSum == 0)
                         {
                             PluginLogger.LogInfo("В заказе нет скидок. Удаляем гостя не BRANOREX из заказа.");
                             DeleteClientFromOrder(id, clientId);
@@ -81,13 +81,13 @@ namespace LormeDor.Front.Branorex.WaiterApi
                                 return result;
                             }
 
-                            PluginLogger.LogInfo($"Сумма фиксированной скидки, которая будет добавлена в заказ '{tempSum}'.");
+                            PluginLogger.LogInfo($"Сумма фиксированной скидки, которая будет добавлена в заказ '{discountSum}'.");
 
                             var discount = os.GetDiscountTypeById(ConfigFile.Instance.PersonalIikoCardDiscountTypeId);
                             Task.Delay(500).Wait();
-                            var order1 = os.GetOrderById(id);
-                            os.AddFlexibleSumDiscount(tempSum, discount, order1, os.GetCredentials());
-                            PluginLogger.LogMessInfo($"Не BRANOREX гость удален из заказа. Фиксированная скидка '{tempSum}' добавлена, но не будет применяться к блюдам, которые добавят после. Необходимо повторно запустить checkin на iikoWaiter, чтобы добавить нового гостя.");
+                            order = os.GetOrderById(id);
+                            os.AddFlexibleSumDiscount(discountSum, discount, order, os.GetCredentials());
+                            PluginLogger.LogMessInfo($"Не BRANOREX гость удален из заказа. Фиксированная скидка '{discountSum}' добавлена, но не будет применяться к блюдам, которые добавят после. Необходимо повторно запустить checkin на iikoWaiter, чтобы добавить нового гостя.");
                         }
 
                         return result;
@@ -107,9 +107,9 @@ namespace LormeDor.Front.Branorex.WaiterApi
                     order = os.GetOrderById(id);
                     var card = order.GetCardInfoFromOrder();
                     var availableBonuses = order.AvailableBonusesToWriteOff(card);
-                    var responce = new PaymentLimitsResponse { BonusSum = availableBonuses };
-                    PluginContext.Log.Info("Ответили " + JsonConvert.SerializeObject(responce));
-                    return responce;
+                    var response = new PaymentLimitsResponse { BonusSum = availableBonuses };
+                    PluginContext.Log.Info("Ответили " + JsonConvert.SerializeObject(response));
+                    return response;
                 }
             }
             catch (Exception ex)
@@ -209,18 +209,18 @@ namespace LormeDor.Front.Branorex.WaiterApi
                     Name = card.Holder,
                     Comment = card.Summa.ToString()
                 };
-                _retryAttemps = 0;
+                _retryAttempts = 0;
             }
             catch (EntityModifiedException exc)
             {
-                if (_retryAttemps >= 5)
+                if (_retryAttempts >= 5)
                 {
-                    throw new ApplicationException($"Не удалось зачекинить гостя в результатате {_retryAttemps} попыток, так как ревизия заказа отличается от главной кассы!", exc);
+                    throw new ApplicationException($"Не удалось зачекинить гостя в результатате {_retryAttempts} попыток, так как ревизия заказа отличается от главной кассы!", exc);
                 }
 
-                _retryAttemps++;
+                _retryAttempts++;
                 PluginContext.Log.Error($"Get entity modifier exception:\n{exc}");
-                PluginContext.Log.Error($"Try to retry checkin, attemps {_retryAttemps}");
+                PluginContext.Log.Error($"Try to retry checkin, attemps {_retryAttempts}");
                 Task.Delay(2000).Wait();
 
                 PluginContext.Log.Warn("Just wait 2 second before next call...");
@@ -230,7 +230,7 @@ namespace LormeDor.Front.Branorex.WaiterApi
 
         [HttpDelete]
         [ActionName("orders")]
-        public CheckOut CheckOut(Guid id, string name, [FromBody] CheckInRequest Checkin)
+        public CheckOut CheckOut(Guid id, string name, [FromBody] CheckInRequest checkin)
         {
             if (name == "checkin")
             {

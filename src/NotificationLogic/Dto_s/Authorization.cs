@@ -21,12 +21,12 @@ namespace LormeDor.Front.Branorex.NotificationLogic.Dto_s {
     {
         public Terminal(Guid terminalId, string terminalName)
         {
-            TerminalGroupId = terminalId;
+            TerminalId = terminalId;
             TerminalName = terminalName;
         }
 
         [JsonProperty(PropertyName = "Id")]
-        public Guid TerminalGroupId { get; set; }
+        public Guid TerminalId { get; set; }
 
         [JsonProperty(PropertyName = "Name")]
         public string TerminalName { get; set; }
