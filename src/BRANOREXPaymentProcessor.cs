@@ -109,8 +109,7 @@ namespace LormeDor.Front.Branorex
             // Запрашиваем у кассира карту (считываем магнитную карту). 
             // При этом указываем текст для вывода на экран оператора и заголовок окна.
 
-            IInputDialogResult dialogRes = null;
-            dialogRes = vm.ShowInputDialog(@"Просканируйте QR-Код BRANOREX", InputDialogTypes.Card);
+            IInputDialogResult dialogRes = vm.ShowInputDialog(@"Просканируйте QR-Код BRANOREX", InputDialogTypes.Card);
             
             if (dialogRes == null)
             {
@@ -185,7 +184,7 @@ namespace LormeDor.Front.Branorex
             try
             {
                 CardInputDialogResult card = null;
-                var orderBranorexData = os.TryGetOrderExternalDataByKey(order, "BRANOREX");
+                var orderBranorexData = os.TryGetOrderExternalDataByKey(order, BranorexHelper.Branorex);
                 if (context.GetRollbackData() != null)
                 {
                     card = JsonConvert.DeserializeObject<CardInputDialogResult>(context.GetRollbackData());
@@ -230,7 +229,7 @@ namespace LormeDor.Front.Branorex
             catch (Exception e)
             {
                 PluginContext.Log.Error($"[{nameof(OnPaymentAdded)}] - Error:\n {e}");
-                throw new PaymentActionFailedException($"{e.Message}");
+                throw new PaymentActionFailedException(e.Message);
             }
         }
 

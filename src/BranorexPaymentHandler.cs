@@ -56,7 +56,7 @@ namespace LormeDor.Front.Branorex
                 PluginContext.Log.Warn($"Бонусный лимит {cardInfoResponse.Data.BonusLimit}% для данного гостя.");
             }
 
-            int maxWriteOffSum = Settings.Default.UseBonusLimit ? (int)(order.ResultSum * (decimal)cardInfoResponse.Data.BonusLimit / 100) : (int)order.ResultSum;
+            int maxWriteOffSum = Settings.Default.UseBonusLimit ? (int)(order.ResultSum * cardInfoResponse.Data.BonusLimit / 100) : (int)order.ResultSum;
 
             decimal sum = RequestWriteOffAmount(vm, cardInfoResponse.Data.Summa, maxWriteOffSum);
 
@@ -197,7 +197,7 @@ namespace LormeDor.Front.Branorex
 
             if (cardEx.InternalBonus > 0)
             {
-                sum = (decimal)cardEx.InternalBonus;
+                sum = cardEx.InternalBonus;
                 order = os.GetOrderById(order.Id);
                 var payment = os.AddPaymentItem(sum, null, internalPaymentType, order, os.GetDefaultCredentials());
                 PluginContext.Log.Info($"Added internal bonus payment: {cardEx.InternalBonus}");
@@ -207,7 +207,7 @@ namespace LormeDor.Front.Branorex
 
             if (cardEx.ExternalBonus > 0)
             {
-                sum = (decimal)cardEx.ExternalBonus;
+                sum = cardEx.ExternalBonus;
                 order = os.GetOrderById(order.Id);
                 var payment = os.AddPaymentItem(sum, null, externalPaymentType, order, os.GetDefaultCredentials());
                 PluginContext.Log.Info($"Added external bonus payment: {cardEx.ExternalBonus}");

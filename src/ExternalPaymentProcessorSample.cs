@@ -87,8 +87,7 @@ namespace LormeDor.Front.Branorex
                 return;
             }
 
-            IInputDialogResult inputDialogResult = null;
-            inputDialogResult = vm.ShowInputDialog("Просканируйте QR-Код BRANOREX", InputDialogTypes.Card);
+            IInputDialogResult inputDialogResult = vm.ShowInputDialog("Просканируйте QR-Код BRANOREX", InputDialogTypes.Card);
 
             if (inputDialogResult != null)
             {

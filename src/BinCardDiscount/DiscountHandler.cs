@@ -59,7 +59,7 @@ namespace LormeDor.Front.Branorex.BinCardDiscount
 
         private static bool IsNumbersMatch(string cardNumber, string cardBin)
         {
-            var regex = $"{@"[;ж](" + cardBin + "\\d+)=\\d+[\\?,]?"}";
+            var regex = @"[;ж](" + cardBin + "\\d+)=\\d+[\\?,]?";
             return Regex.IsMatch(cardNumber, regex);
         }
 

@@ -31,17 +31,13 @@ namespace LormeDor.Front.Branorex.BranorexApi
         BranorexWebClient()
         {
 
-            string tokenHeader = ConfigFile.Instance.ApiKey;
-            string uri = ConfigFile.Instance.Uri;
-            string orgid = ConfigFile.Instance.OrgId;
-
-            _tokenheader = tokenHeader;
-            _restaurantId = orgid;
+            _tokenheader = ConfigFile.Instance.ApiKey;
+            _restaurantId = ConfigFile.Instance.OrgId;
 
 #pragma warning disable CA2000 // Ликвидировать объекты перед потерей области
             _httpClient = new HttpClient()
             {
-                BaseAddress = new Uri(uri),
+                BaseAddress = new Uri(ConfigFile.Instance.Uri),
             };
 #pragma warning restore CA2000 // Ликвидировать объекты перед потерей области
         }
@@ -82,8 +78,8 @@ namespace LormeDor.Front.Branorex.BranorexApi
 
                 System.Threading.Thread.Sleep(1000);
 
-                PluginContext.Log.Info("Get card info response:\n" + _httpResponse.ToString());
-                using (StringReader reader = new StringReader(_httpResponse.ToString()))
+                PluginContext.Log.Info("Get card info response:\n" + _httpResponse);
+                using (StringReader reader = new StringReader(_httpResponse))
                 {
                     serializer = new XmlSerializer(typeof(GetCardInfoExRoot));
                     GetCardInfoExRoot result = serializer.Deserialize(reader) as GetCardInfoExRoot;
@@ -95,7 +91,7 @@ namespace LormeDor.Front.Branorex.BranorexApi
 
                     if (result.GetCardInfoEx.Summa > 0)
                     {
-                        result.GetCardInfoEx.Summa *= (decimal)0.01;
+                        result.GetCardInfoEx.Summa *= 0.01m;
                     }
 
                     if (BranorexHelper.IsQrExpired(result.GetCardInfoEx, out string expMessage))
@@ -139,7 +135,7 @@ namespace LormeDor.Front.Branorex.BranorexApi
 
                     _httpResponse = await (await _httpClient.SendAsync(request))?.Content?.ReadAsStringAsync();
 
-                    var root = JsonConvert.DeserializeObject<RootID>(_httpResponse.ToString());
+                    var root = JsonConvert.DeserializeObject<RootID>(_httpResponse);
 
 
                     if (root.Data != null)
@@ -187,7 +183,7 @@ namespace LormeDor.Front.Branorex.BranorexApi
                     _httpResponse = await (await _httpClient.SendAsync(request))?.Content?.ReadAsStringAsync();
 
 
-                    var root = JsonConvert.DeserializeObject<RootTags>(_httpResponse.ToString());
+                    var root = JsonConvert.DeserializeObject<RootTags>(_httpResponse);
 
                     foreach (var iTag in root.Data)
                     {
@@ -215,7 +211,7 @@ namespace LormeDor.Front.Branorex.BranorexApi
                 _httpResponse = await (await _httpClient.SendAsync(request))?.Content?.ReadAsStringAsync();
 
 
-                var root = JsonConvert.DeserializeObject<RootDish>(_httpResponse.ToString());
+                var root = JsonConvert.DeserializeObject<RootDish>(_httpResponse);
 
                 foreach (var iTag in root.Data.TopDishes)
                 {
@@ -260,7 +256,7 @@ namespace LormeDor.Front.Branorex.BranorexApi
 
                 _httpResponse = await (await _httpClient.SendAsync(request))?.Content?.ReadAsStringAsync();
 
-                var root = JsonConvert.DeserializeObject<RootTel>(_httpResponse.ToString());
+                var root = JsonConvert.DeserializeObject<RootTel>(_httpResponse);
 
 
 
@@ -323,17 +319,17 @@ namespace LormeDor.Front.Branorex.BranorexApi
 
 
                 _httpResponse = await (await _httpClient.SendAsync(request))?.Content?.ReadAsStringAsync();
-                PluginContext.Log.Info("Получили ответ от сервера BRANOREX:\n" + _httpResponse.ToString());
+                PluginContext.Log.Info("Получили ответ от сервера BRANOREX:\n" + _httpResponse);
             }
 
             serializer = new XmlSerializer(typeof(CardBonusInfoEx));
 
-            using (StringReader reader = new StringReader(_httpResponse.ToString()))
+            using (StringReader reader = new StringReader(_httpResponse))
             {
                 result = (CardBonusInfoEx)serializer.Deserialize(reader);
                 if (result != null)
                 {
-                    PluginContext.Log.Info("Ответ сервера BRANOREX: " + _httpResponse.ToString());
+                    PluginContext.Log.Info("Ответ сервера BRANOREX: " + _httpResponse);
                 }
             }
 
@@ -346,14 +342,13 @@ namespace LormeDor.Front.Branorex.BranorexApi
             PluginContext.Log.Info($"Заказ {order.Number} {order.Id} сумма заказа {order.ResultSum}");
             PluginContext.Log.Info($"Гость BRANOREX {cardInfo.Account} {cardInfo.Holder} сумма транзации {summ} возврат {isRefund}");
 
-            var summsign = (decimal)(isRefund ? -1 : 1);
+            var summsign = isRefund ? -1 : 1;
 
             var randomOrderGuid = Guid.NewGuid();
 
             try
             {
-                List<TransactionsEx> list;
-                list = new List<TransactionsEx>()
+                var list = new List<TransactionsEx>()
                 {
                     new TransactionsEx()
                     {
@@ -417,7 +412,7 @@ namespace LormeDor.Front.Branorex.BranorexApi
                     checkDiscounts.Count++;
                     checkDiscounts.Discount.Add(new Discount
                     {
-                        Code = IikoDiscountProvider.Discounts.TryGetValue((double)cardInfo.Discount, out var discountType) &&
+                        Code = IikoDiscountProvider.Discounts.TryGetValue(cardInfo.Discount, out var discountType) &&
                         discountType == item.DiscountType.Id ? cardInfo.Discount : 0,
                         Id = item.DiscountType.Id,
                         Name = item.DiscountType.Name
@@ -556,19 +551,19 @@ namespace LormeDor.Front.Branorex.BranorexApi
 #pragma warning restore CA2000 // Ликвидировать объекты перед потерей области
 
                     _httpResponse = await (await _httpClient.SendAsync(request))?.Content?.ReadAsStringAsync();
-                    PluginContext.Log.Info("Получили ответ от сервера BRANOREX:\n" + _httpResponse.ToString());
+                    PluginContext.Log.Info("Получили ответ от сервера BRANOREX:\n" + _httpResponse);
                 }
 
                 serializer = new XmlSerializer(typeof(TransactionsResultCl));
 
-                using (StringReader reader = new StringReader(_httpResponse.ToString()))
+                using (StringReader reader = new StringReader(_httpResponse))
                 {
                     TransactionsResultCl result = (TransactionsResultCl)serializer.Deserialize(reader);
 
                     if (result.TransactionsEx.Result != 1)
                     {
                         BranorexPlugin.SlipText = cardInfo.Holder + "\n" + result.OutBuf.TrResponse.Transaction.Slip;
-                        PluginContext.Log.Info("Ответ сервера BRANOREX: " + _httpResponse.ToString());
+                        PluginContext.Log.Info("Ответ сервера BRANOREX: " + _httpResponse);
                         return result;
                     }
 
@@ -625,7 +620,7 @@ namespace LormeDor.Front.Branorex.BranorexApi
 
                 _httpResponse = await (await _httpClient.SendAsync(request))?.Content?.ReadAsStringAsync();
 
-                var result = JsonConvert.DeserializeObject<VizaResult>(_httpResponse.ToString());
+                var result = JsonConvert.DeserializeObject<VizaResult>(_httpResponse);
 
                 if (result.Data != null)
                 {

@@ -204,8 +204,6 @@ namespace LormeDor.Front.Branorex.Extra
 
         public static decimal AvailableBonusesToWriteOff(this IOrder order, CardInfo info)
         {
-            decimal availableSum = 0;
-
             #region Abatement of the order amount by excluded categories + modifiers
 
             decimal orderAmount = order.ResultSum;
@@ -303,7 +301,7 @@ namespace LormeDor.Front.Branorex.Extra
                 PluginContext.Log.Info($"Бонусный лимит не используется.");
             }
 
-            availableSum = Math.Round(Math.Min(orderAmount, info.Summa), 0, MidpointRounding.AwayFromZero);
+            var availableSum = Math.Round(Math.Min(orderAmount, info.Summa), 0, MidpointRounding.AwayFromZero);
 
             var mess = $"Итоговая сумма баллов, доступная для оплаты: {availableSum}";
             PluginContext.Operations.AddNotificationMessage(mess, "BranorexPlugin");

@@ -46,8 +46,7 @@ namespace LormeDor.Front.Branorex.Extra
                 var list = new List<PhoneDto>() { new PhoneDto() { IsMain = true, PhoneValue = _branorexMark } };
 
                 // Создаем клиента
-                var value = operation.CreateClient(Guid.NewGuid(), card.Holder, list, card.Account.ToString(), DateTime.Now, operation.GetCredentials());
-                return value;
+                return operation.CreateClient(Guid.NewGuid(), card.Holder, list, card.Account.ToString(), DateTime.Now, operation.GetCredentials());
             }
             else
             {
@@ -68,7 +67,7 @@ namespace LormeDor.Front.Branorex.Extra
 
             if (client.Phones == null || client.Phones.Count < 2)
             {
-                PluginContext.Log.Warn("Не является клиентом BRANOREX:\n" + JsonConvert.SerializeObject(client).ToString());
+                PluginContext.Log.Warn("Не является клиентом BRANOREX:\n" + JsonConvert.SerializeObject(client));
                 return false;
             }
             else
@@ -79,7 +78,7 @@ namespace LormeDor.Front.Branorex.Extra
                     list.Add(PluginContext.Operations.TryGetClientByPhone(ph.Value, PluginContext.Operations.GetDefaultCredentials()));
                 }
 
-                PluginContext.Log.Warn("Не является клиентом BRANOREX. Найдены дубли клиентов:\n" + JsonConvert.SerializeObject(list).ToString());
+                PluginContext.Log.Warn("Не является клиентом BRANOREX. Найдены дубли клиентов:\n" + JsonConvert.SerializeObject(list));
 
                 return false;
             }

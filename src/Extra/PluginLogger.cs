@@ -77,16 +77,14 @@ namespace LormeDor.Front.Branorex.Extra
 
         public static void LogMessWarn(string mess)
         {
-            var mess2 = mess;
-            PluginContext.Log.Warn(mess2);
-            PluginContext.Operations.AddWarningMessage(mess2, Name);
+            PluginContext.Log.Warn(mess);
+            PluginContext.Operations.AddWarningMessage(mess, Name);
         }
 
         public static void LogMessError(string mess)
         {
-            var mess2 = mess;
-            PluginContext.Log.Error(mess2);
-            PluginContext.Operations.AddErrorMessage(mess2, Name);
+            PluginContext.Log.Error(mess);
+            PluginContext.Operations.AddErrorMessage(mess, Name);
         }
 
         public static void LogMessError(Exception exception, string startErrorMessage = "")

@@ -239,7 +239,7 @@ namespace LormeDor.Front.Branorex.WaiterApi
                 try
                 {
                     var os = PluginContext.Operations;
-                    os.DeleteOrderExternalData("BRANOREX", os.GetOrderById(id), os.GetCredentials());
+                    os.DeleteOrderExternalData(BranorexHelper.Branorex, os.GetOrderById(id), os.GetCredentials());
                     var clientIds = os.GetOrderById(id).CustomerIds;
                     foreach (var customer in clientIds)
                     {

@@ -154,11 +154,11 @@ namespace LormeDor.Front.Branorex.WaiterApi
                     if (card.Discount != 0)
                     {
                         //Находим в iiko скидку с таким же кодом что у гостя branorex
-                        var searchres = IikoDiscountProvider.Discounts.TryGetValue((double)card.Discount, out Guid iikodisc);
+                        var searchres = IikoDiscountProvider.Discounts.TryGetValue(card.Discount, out Guid iikodisc);
                         //Проверяем, что скидка есть в Iiko
                         if (searchres && PluginContext.Operations.TryGetDiscountTypeById(iikodisc) != null)
                         {
-                            IDiscountType discType = (PluginContext.Operations.TryGetDiscountTypeById(iikodisc));
+                            IDiscountType discType = PluginContext.Operations.TryGetDiscountTypeById(iikodisc);
                             order = opService.GetOrderById(order.Id);
                             opService.AddDiscount(discType, order, opService.GetCredentials());
 
@@ -209,7 +209,7 @@ namespace LormeDor.Front.Branorex.WaiterApi
 
             try
             {
-                os.DeleteOrderExternalData("BRANOREX", os.GetOrderById(guid), os.GetCredentials());
+                os.DeleteOrderExternalData(BranorexHelper.Branorex, os.GetOrderById(guid), os.GetCredentials());
                 order = os.GetOrderById(guid);
                 
                 foreach (var customerId in order.CustomerIds)
